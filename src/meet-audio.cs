@@ -241,3 +241,62 @@ interface IActivateAudioInterfaceAsyncOperation
         out int activateResult,
         [MarshalAs(UnmanagedType.IUnknown)] out object activatedInterface);
 }
+
+[ComImport, Guid("41D949AB-9862-444A-80F6-C261334DA5EB"),
+ InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+interface IActivateAudioInterfaceCompletionHandler
+{
+    void ActivateCompleted(IActivateAudioInterfaceAsyncOperation activateOperation);
+}
+
+// Marker only: tells COM the handler may be called from any thread.
+[ComImport, Guid("94EA2B94-E9CC-49E0-C0FF-EE64CA8F5B90"),
+ InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+interface IAgileObject
+{
+}
+
+// Uncalled methods are declared too, so the called ones land in their
+// vtable slots.
+[ComImport, Guid("1CB9AD4C-DBFA-4C32-B178-C2F568A703B2"),
+ InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+interface IAudioClient
+{
+    void Initialize(int shareMode, uint streamFlags, long bufferDuration,
+        long periodicity, IntPtr format, IntPtr audioSessionGuid);
+    void GetBufferSize(out uint bufferFrames);
+    void GetStreamLatency(out long latency);
+    void GetCurrentPadding(out uint paddingFrames);
+    void IsFormatSupported(int shareMode, IntPtr format, out IntPtr closestMatch);
+    void GetMixFormat(out IntPtr format);
+    void GetDevicePeriod(out long defaultPeriod, out long minimumPeriod);
+    void Start();
+    void Stop();
+    void Reset();
+    void SetEventHandle(IntPtr eventHandle);
+    void GetService(ref Guid riid,
+        [MarshalAs(UnmanagedType.IUnknown)] out object service);
+}
+
+[ComImport, Guid("C8ADBD64-E71E-48A0-A4DE-185C395CD317"),
+ InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+interface IAudioCaptureClient
+{
+    void GetBuffer(out IntPtr data, out uint framesToRead, out uint bufferFlags,
+        out ulong devicePosition, out ulong qpcPosition);
+    void ReleaseBuffer(uint framesRead);
+    void GetNextPacketSize(out uint framesInNextPacket);
+}
+
+// WAVEFORMATEX: 18 bytes, no padding.
+[StructLayout(LayoutKind.Sequential, Pack = 1)]
+struct WaveFormatEx
+{
+    public ushort wFormatTag;
+    public ushort nChannels;
+    public uint nSamplesPerSec;
+    public uint nAvgBytesPerSec;
+    public ushort nBlockAlign;
+    public ushort wBitsPerSample;
+    public ushort cbSize;
+}
