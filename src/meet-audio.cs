@@ -183,7 +183,7 @@ static class MeetAudio
         Marshal.WriteInt32(paramsMem, 0, 1 /* AUDIOCLIENT_ACTIVATION_TYPE_PROCESS_LOOPBACK */);
         // The pid travels as raw bits; unchecked keeps values above int.MaxValue from throwing.
         Marshal.WriteInt32(paramsMem, 4, unchecked((int)pid));
-        Marshal.WriteInt32(paramsMem, 8, 1 /* TARGET_PROCESS_TREE */);
+        Marshal.WriteInt32(paramsMem, 8, 0 /* PROCESS_LOOPBACK_MODE_INCLUDE_TARGET_PROCESS_TREE */);
 
         // A PROPVARIANT is 16 bytes on 32-bit and 24 on 64-bit; 24 covers both, and the zero fill
         // leaves every unused byte cleared.
