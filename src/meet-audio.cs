@@ -189,9 +189,9 @@ static class MeetAudio
         // leaves every unused byte cleared.
         const int blobSize = 24 /*PROPVARIANT*/;
         IntPtr blob = Marshal.AllocHGlobal(blobSize);
-        // ULONG cbSize (aligned: 4 bytes + 4 padding).
         for (int i = 0; i < blobSize; i++) Marshal.WriteByte(blob, i, 0);
         Marshal.WriteInt16(blob, 0, 65 /* VT_BLOB */);
+        // ULONG cbSize (aligned: 4 bytes + 4 padding).
         Marshal.WriteInt32(blob, 8, LoopbackParamsSize);
         // The blob pointer follows the 4-byte count, so it sits at offset 12 on 32-bit and 16 on
         // 64-bit.
